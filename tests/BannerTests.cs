@@ -118,6 +118,17 @@ namespace Tests
             AssertInitValues(Banner, "AllExpired");
         }
 
+        [Fact]
+        public void FailedImageDownloadKeepsShownImage()
+        {
+            Serve(General(1, 2) + Section(1, 20, 0, sToday) + Section(2, 10, 0, sToday));
+            File.Delete(Path.Combine(Service.sFolder, "2.png"));
+            CLorlaLor Banner = Start("FailedImage");
+            AssertShows(Banner, 1);
+            Banner.GetBannerInformation();
+            Assert.Equal(new byte[] { 1 }, File.ReadAllBytes(Banner.sLorlaLorImage));
+        }
+
         [Theory]
         [InlineData(false, 1, 1)]
         [InlineData(true, 2, 1)]

@@ -58,6 +58,7 @@ namespace JalveLin
             String sSubKey = "SOFTWARE\\" + sAppManufacturer + "\\" + sAppName;
             RegistryKey Key = OurKey.OpenSubKey(sSubKey);
             try { sBannerInitDate = Key.GetValue("BannerInitDate").ToString(); } catch { };
+            if (Key != null) Key.Close();
             if (sBannerInitDate == null)
             {
                 Key = OurKey.CreateSubKey(sSubKey);
@@ -69,6 +70,7 @@ namespace JalveLin
                 if (sDay.Length <= 1) sDay = "0" + sDay;
                 sBannerInitDate = sYear + sMonth + sDay;
                 Key.SetValue("BannerInitDate", sBannerInitDate);
+                Key.Close();
             }
             sPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
             sPath = sPath + "\\" + sAppManufacturer + "\\" + sAppName;
@@ -108,10 +110,12 @@ namespace JalveLin
             if (iChecked >= aBanners.Count) return;
             CBannerInfo BannerInfo = (CBannerInfo)aBanners[iLastBanner];
             sImageUrl = BannerInfo.sBannerUrl;
-            DownloadImage();
-            sLorlaLorImage = sImagePath;
-            sLorlaLorShopLink = BannerInfo.sShopLink;
-            iLorlaLorDuration = BannerInfo.iDuration;
+            if (DownloadImage())
+            {
+                sLorlaLorImage = sImagePath;
+                sLorlaLorShopLink = BannerInfo.sShopLink;
+                iLorlaLorDuration = BannerInfo.iDuration;
+            }
             iLastBanner++;
             if (iLastBanner == aBanners.Count) iLastBanner = 0;
         }
@@ -172,7 +176,8 @@ namespace JalveLin
                 Web.DownloadFile(sIniUrl, sIniPath);
                 bReturnValue = true;
             }
-            catch { bReturnValue = false; };
+            catch { bReturnValue = false; }
+            finally { Web.Dispose(); };
             return bReturnValue;
         }
 
@@ -183,10 +188,11 @@ namespace JalveLin
             bool bReturnValue = false;
             try
             {
-                Web.DownloadFile(sImageUrl, sImagePath);
+                File.WriteAllBytes(sImagePath, Web.DownloadData(sImageUrl));
                 bReturnValue = true;
             }
-            catch { bReturnValue = false; };
+            catch { bReturnValue = false; }
+            finally { Web.Dispose(); };
             return bReturnValue;
         }
 
